@@ -1,0 +1,9 @@
+// Stand-in for the game's server: answers GET /health with 200 on 127.0.0.1:MMU_BACKEND_PORT
+// until it is stopped.
+import http from "node:http";
+
+const port = Number(process.env.MMU_BACKEND_PORT);
+http.createServer((req, res) => {
+  res.writeHead(req.method === "GET" && req.url === "/health" ? 200 : 404);
+  res.end();
+}).listen(port, "127.0.0.1", () => console.log("listening on 127.0.0.1:" + port));
