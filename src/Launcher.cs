@@ -699,8 +699,8 @@ internal static class Launcher
     }
 
     /// <summary>
-    /// BaseDirectory ends with a backslash. Trimming it keeps paths such as the quoted rmdir
-    /// argument from ending in \" .
+    /// BaseDirectory ends with a backslash (a / under Mono). Trimming it keeps paths such as the
+    /// quoted rmdir argument from ending in \" , and the updater's relative paths whole.
     /// </summary>
-    private static readonly string Root = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\');
+    private static readonly string Root = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/');
 }

@@ -17,7 +17,7 @@ internal class LauncherScreen : Form
     private readonly Label version = new Label { Dock = DockStyle.Top, Height = 24 };
     private readonly Label stage = new Label { Dock = DockStyle.Top, Height = 24 };
     private readonly ProgressBar bar = new ProgressBar { Dock = DockStyle.Top, Maximum = 1000 };
-    private readonly Label status = new Label { Dock = DockStyle.Top, Height = 24 };
+    private readonly Label status = new Label { Dock = DockStyle.Top, Height = 40 };
     private readonly TextBox notes = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Visible = false };
 
     // --hidden: no sound
