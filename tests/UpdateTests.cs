@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Text.RegularExpressions;
 using System.Text;
+using System.Text.RegularExpressions;
 using Xunit;
 
 // Updater.Run against releases made by the publisher and served on 127.0.0.1
@@ -34,7 +34,7 @@ public class UpdateTests : IDisposable
     }
 
     // a folder holding these files (paths relative with /), published as a release
-    private void Release(string build, Dictionary<string, byte[]> files)
+    private void Release(string build, string version, Dictionary<string, byte[]> files)
     {
         string folder = Install.Folder();
         foreach (var f in files)
@@ -43,7 +43,7 @@ public class UpdateTests : IDisposable
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllBytes(path, f.Value);
         }
-        Publish.Release(folder, releases, build, "v" + build.Substring(0, 1) + "." + build.Substring(2));
+        Publish.Release(folder, releases, build, version);
     }
 
     private string Update(out string failed)
@@ -66,7 +66,7 @@ public class UpdateTests : IDisposable
             { "backend/dropped.txt", Encoding.UTF8.GetBytes("in the first release only") },
             { "data/defaults.txt", Encoding.UTF8.GetBytes("the player's from now on") },
         };
-        Release("201", files);
+        Release("201", "v2.1", files);
         string failed;
         Update(out failed);
         Assert.Null(failed);
@@ -87,7 +87,7 @@ public class UpdateTests : IDisposable
         files["game/MMUSteam/Content/Paks/big.pak"] = changed;
         files.Remove("backend/dropped.txt");
         files.Remove("data/defaults.txt");
-        Release("202", files);
+        Release("202", "v2.2", files);
         File.WriteAllText(At("game/MMUSteam/Content/Paks/old.pak"), "stale");
 
         Assert.Contains(lacking + " pieces to download", Update(out failed));
@@ -102,7 +102,7 @@ public class UpdateTests : IDisposable
     [Fact]
     public void ADamagedPieceFailsTheUpdateAndLeavesTheOldBuild()
     {
-        Release("201", new Dictionary<string, byte[]> { { "game/MMUSteam/Content/Paks/big.pak", Random(3 << 20, 4) } });
+        Release("201", "v2.1", new Dictionary<string, byte[]> { { "game/MMUSteam/Content/Paks/big.pak", Random(3 << 20, 4) } });
         string piece = Directory.GetFiles(Path.Combine(releases, "chunks"), "*.gz", SearchOption.AllDirectories).First();
         byte[] damaged = File.ReadAllBytes(piece);
         damaged[damaged.Length / 2] ^= 0xff;
@@ -118,7 +118,7 @@ public class UpdateTests : IDisposable
     [Fact]
     public void ACopyNewerThanTheServersLatestIsKept()
     {
-        Release("201", new Dictionary<string, byte[]> { { "game/MMUSteam/Content/Paks/big.pak", Random(1000, 5) } });
+        Release("201", "v2.1", new Dictionary<string, byte[]> { { "game/MMUSteam/Content/Paks/big.pak", Random(1000, 5) } });
         File.WriteAllText(At("version.json"), "{\"version\":\"v3.0\",\"build\":\"300\"}");
 
         string failed;
@@ -134,7 +134,7 @@ public class UpdateTests : IDisposable
         string dir = Install.Make(port);
         string launcher = Path.Combine(dir, "MMU Frontier.exe");
         byte[] newer = File.ReadAllBytes(launcher).Concat(new byte[] { 0 }).ToArray();
-        Release("201", new Dictionary<string, byte[]> { { "MMU Frontier.exe", newer }, { "game/MMUSteam/Content/Paks/new.pak", Random(1000, 6) } });
+        Release("201", "v2.1", new Dictionary<string, byte[]> { { "MMU Frontier.exe", newer }, { "game/MMUSteam/Content/Paks/new.pak", Random(1000, 6) } });
         string paks = Path.Combine(dir, "game", "MMUSteam", "Content", "Paks");
         Directory.CreateDirectory(paks);
         File.WriteAllText(Path.Combine(paks, "old.pak"), "stale");
@@ -157,7 +157,7 @@ public class UpdateTests : IDisposable
     {
         // a changelog over 1 MiB is not read while updating
         string changelog = "{\"releases\":[{\"version\":\"2.1\",\"title\":\"Docks\",\"notes\":[\"New docks\"]}]}" + new string(' ', 1 << 20);
-        Release("201", new Dictionary<string, byte[]> { { "changelog.json", Encoding.UTF8.GetBytes(changelog) } });
+        Release("201", "v2.1", new Dictionary<string, byte[]> { { "changelog.json", Encoding.UTF8.GetBytes(changelog) } });
         string dir = Install.Make(port);
         Assert.Equal(0, Install.Start(dir, "--update-only"));
         Assert.Equal(0, Install.Start(dir, "--update-only"));
