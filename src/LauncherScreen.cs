@@ -38,30 +38,25 @@ internal class LauncherScreen : Form
         version.Text = installed.Length > 0 ? "Version " + installed : "Not updated yet";
     }
 
-    private void Later(MethodInvoker work)
-    {
-        BeginInvoke(work);
-    }
-
     public void Say(string text)
     {
-        Later(delegate { status.Text = text; });
+        BeginInvoke(new MethodInvoker(delegate { status.Text = text; }));
     }
 
     public void Step(int slot, long done, long total)
     {
         // Nothing to do (a total of 0) counts as all of it done.
         int at = total > 0 ? (int)Math.Min(1000L, done * 1000L / total) : 1000;
-        Later(delegate
+        BeginInvoke(new MethodInvoker(delegate
         {
             stage.Text = Stages[slot] + (slot < 6 ? " (" + slot + " of 5)" : "");
             bar.Value = at;
-        });
+        }));
     }
 
     public void Found(string from, string to, List<Updater.Release> found)
     {
-        Later(delegate { version.Text = "Updating " + (from.Length > 0 ? from : "the game") + " to " + to; });
+        BeginInvoke(new MethodInvoker(delegate { version.Text = "Updating " + (from.Length > 0 ? from : "the game") + " to " + to; }));
         if (found.Count > 0) ShowNotes("WHAT'S NEW IN " + to, found);
     }
 
@@ -74,17 +69,17 @@ internal class LauncherScreen : Form
             text.Append("\r\n" + r.Version + (r.Title.Length > 0 ? " - " + r.Title : "") + "\r\n");
             foreach (string n in r.Notes) text.Append("  - " + n + "\r\n");
         }
-        Later(delegate { notes.Text = text.ToString(); notes.Visible = true; });
+        BeginInvoke(new MethodInvoker(delegate { notes.Text = text.ToString(); notes.Visible = true; }));
     }
 
     public void Launch(int stage)
     {
-        Later(delegate { this.stage.Text = Starts[stage]; bar.Value = stage * 1000 / 3; });
+        BeginInvoke(new MethodInvoker(delegate { this.stage.Text = Starts[stage]; bar.Value = stage * 1000 / 3; }));
     }
 
     public void Failed()
     {
-        Later(delegate { stage.Text = "The update failed"; stage.ForeColor = Color.Firebrick; });
+        BeginInvoke(new MethodInvoker(delegate { stage.Text = "The update failed"; stage.ForeColor = Color.Firebrick; }));
         if (!Quiet) SystemSounds.Hand.Play();
     }
 }

@@ -5,10 +5,10 @@ using Xunit;
 
 public class ChunkerTests
 {
-    private static byte[] Random(int size)
+    internal static byte[] Random(int size, int seed = 7)
     {
         var b = new byte[size];
-        new Random(7).NextBytes(b);
+        new Random(seed).NextBytes(b);
         return b;
     }
 

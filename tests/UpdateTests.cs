@@ -26,13 +26,6 @@ public class UpdateTests : IDisposable
         server.Kill();
     }
 
-    private static byte[] Random(int size, int seed)
-    {
-        var b = new byte[size];
-        new Random(seed).NextBytes(b);
-        return b;
-    }
-
     // a folder holding these files (paths relative with /), published as a release
     private void Release(string build, string version, Dictionary<string, byte[]> files)
     {
@@ -58,11 +51,11 @@ public class UpdateTests : IDisposable
     [Fact]
     public void AReleaseIsPutInPlaceAndTheNextBringsOnlyThePiecesThisPcLacks()
     {
-        byte[] big = Random(8 << 20, 1);
+        byte[] big = ChunkerTests.Random(8 << 20, 1);
         var files = new Dictionary<string, byte[]>
         {
             { "game/MMUSteam/Content/Paks/big.pak", big },
-            { "game/MMUSteam/Binaries/Win64/MMUSteam.exe", Random(5000, 2) },
+            { "game/MMUSteam/Binaries/Win64/MMUSteam.exe", ChunkerTests.Random(5000, 2) },
             { "backend/dropped.txt", Encoding.UTF8.GetBytes("in the first release only") },
             { "data/defaults.txt", Encoding.UTF8.GetBytes("the player's from now on") },
         };
@@ -79,7 +72,7 @@ public class UpdateTests : IDisposable
         string before = Path.GetTempFileName(), after = Path.GetTempFileName();
         File.WriteAllBytes(before, big);
         byte[] changed = (byte[])big.Clone();
-        Array.Copy(Random(2000, 3), 0, changed, 5 << 20, 2000);
+        Array.Copy(ChunkerTests.Random(2000, 3), 0, changed, 5 << 20, 2000);
         File.WriteAllBytes(after, changed);
         var held = new HashSet<string>(Chunker.Pieces(before, null).Select(p => p.Hash));
         int lacking = Chunker.Pieces(after, null).Count(p => !held.Contains(p.Hash));
@@ -102,7 +95,7 @@ public class UpdateTests : IDisposable
     [Fact]
     public void ADamagedPieceFailsTheUpdateAndLeavesTheOldBuild()
     {
-        Release("201", "v2.1", new Dictionary<string, byte[]> { { "game/MMUSteam/Content/Paks/big.pak", Random(3 << 20, 4) } });
+        Release("201", "v2.1", new Dictionary<string, byte[]> { { "game/MMUSteam/Content/Paks/big.pak", ChunkerTests.Random(3 << 20, 4) } });
         string piece = Directory.GetFiles(Path.Combine(releases, "chunks"), "*.gz", SearchOption.AllDirectories).First();
         byte[] damaged = File.ReadAllBytes(piece);
         damaged[damaged.Length / 2] ^= 0xff;
@@ -118,7 +111,7 @@ public class UpdateTests : IDisposable
     [Fact]
     public void ACopyNewerThanTheServersLatestIsKept()
     {
-        Release("201", "v2.1", new Dictionary<string, byte[]> { { "game/MMUSteam/Content/Paks/big.pak", Random(1000, 5) } });
+        Release("201", "v2.1", new Dictionary<string, byte[]> { { "game/MMUSteam/Content/Paks/big.pak", ChunkerTests.Random(1000, 5) } });
         File.WriteAllText(At("version.json"), "{\"version\":\"v3.0\",\"build\":\"300\"}");
 
         string failed;
@@ -134,7 +127,7 @@ public class UpdateTests : IDisposable
         string dir = Install.Make(port);
         string launcher = Path.Combine(dir, "MMU Frontier.exe");
         byte[] newer = File.ReadAllBytes(launcher).Concat(new byte[] { 0 }).ToArray();
-        Release("201", "v2.1", new Dictionary<string, byte[]> { { "MMU Frontier.exe", newer }, { "game/MMUSteam/Content/Paks/new.pak", Random(1000, 6) } });
+        Release("201", "v2.1", new Dictionary<string, byte[]> { { "MMU Frontier.exe", newer }, { "game/MMUSteam/Content/Paks/new.pak", ChunkerTests.Random(1000, 6) } });
         string paks = Path.Combine(dir, "game", "MMUSteam", "Content", "Paks");
         Directory.CreateDirectory(paks);
         File.WriteAllText(Path.Combine(paks, "old.pak"), "stale");
