@@ -24,6 +24,7 @@ internal static class Launcher
     private static int AfterPid;                // --after <pid>: a process to wait for before anything starts
     private static string Extra = "";           // --extra "...": switches passed to the game
     private static string[] Args = new string[0];
+    private static readonly object Logging = new object();  // one writer at a time: a log's lines come from several threads
 
     private static string Data { get { return Path.Combine(Root, "data"); } }
     private static string Logs { get { return Path.Combine(Data, "logs"); } }
@@ -210,7 +211,7 @@ internal static class Launcher
         try
         {
             Directory.CreateDirectory(Logs);
-            File.AppendAllText(Path.Combine(Logs, file + ".log"), DateTime.Now.ToString("HH:mm:ss ") + text + Environment.NewLine);
+            lock (Logging) File.AppendAllText(Path.Combine(Logs, file + ".log"), DateTime.Now.ToString("HH:mm:ss ") + text + Environment.NewLine);
         }
         catch { }
     }

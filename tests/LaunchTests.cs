@@ -23,6 +23,8 @@ public class LaunchTests
         Assert.Contains("\n-MMUExtra=1\n-MMUTest\n", game);
         Assert.Contains("health 200", game);
         Assert.Contains("migrated mmu_steam_dev", Install.Log(dir, "server-migrate"));
+        // the server's two streams, written at once, lose no line in its log
+        Assert.Equal(200, Regex.Matches(Install.Log(dir, "server"), @" (out|err) \d+\n").Count);
         Assert.False(File.Exists(Path.Combine(dir, "data", "pgdata", "postmaster.pid")));
         Assert.False(Install.Listening(BackendPort));
 
