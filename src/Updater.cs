@@ -39,17 +39,17 @@ public static class Updater
     // size, its whole hash, and the pieces it is made of, in order.
     class RFile
     {
-        public string P;
-        public long S;
-        public string H;
-        public List<RPiece> C = new List<RPiece>();
+        public string Path;
+        public long Size;
+        public string Hash;
+        public List<RPiece> Pieces = new List<RPiece>();
     }
 
     // One piece: its hash, its length, and its size as it is sent.
     class RPiece
     {
-        public string H;
-        public int L, Z;
+        public string Hash;
+        public int Length, Sent;
     }
 
     // A piece this computer has already: the file it is in, and where.
@@ -116,27 +116,27 @@ public static class Updater
             Dictionary<string, string[]> seen = LoadSeen(Path.Combine(upDir, "files.txt"));
             var need = new List<RFile>();
             // The minimum of 1 keeps progress from dividing by zero on an empty release.
-            var checkTotal = Math.Max(1L, files.Sum(f => f.S));
+            var checkTotal = Math.Max(1L, files.Sum(f => f.Size));
             long was = 0;
             foreach (RFile f in files)
             {
-                string path = Local(root, f.P);
+                string path = Local(root, f.Path);
                 FileInfo fi = new FileInfo(path);
-                if (fi.Exists && fi.Length == f.S)
+                if (fi.Exists && fi.Length == f.Size)
                 {
                     string okHash = null;
                     string[] s;
                     // The cached hash is reused only when both size and last-write time still
                     // match. Any touch to the file forces a full rehash.
-                    if (seen.TryGetValue(f.P, out s) && s[0] == fi.Length.ToString() && s[1] == fi.LastWriteTimeUtc.Ticks.ToString()) okHash = s[2];
+                    if (seen.TryGetValue(f.Path, out s) && s[0] == fi.Length.ToString() && s[1] == fi.LastWriteTimeUtc.Ticks.ToString()) okHash = s[2];
                     else
                     {
                         okHash = Chunker.FileHash(path, delegate(long d) { Progress(say, "Update " + version + ": checking your files", was + d, checkTotal); Step(1, was + d, checkTotal); });
-                        seen[f.P] = new string[] { fi.Length.ToString(), fi.LastWriteTimeUtc.Ticks.ToString(), okHash };
+                        seen[f.Path] = new string[] { fi.Length.ToString(), fi.LastWriteTimeUtc.Ticks.ToString(), okHash };
                     }
-                    if (okHash == f.H) { was += f.S; Step(1, was, checkTotal); continue; }
+                    if (okHash == f.Hash) { was += f.Size; Step(1, was, checkTotal); continue; }
                 }
-                was += f.S;
+                was += f.Size;
                 need.Add(f);
                 Step(1, was, checkTotal);
             }
@@ -151,12 +151,12 @@ public static class Updater
                 var held = new Dictionary<string, Held>();
                 // This total counts only the files to update that exist here, since only they are
                 // read for pieces.
-                long holdTotal = Math.Max(1L, need.Where(f => File.Exists(Local(root, f.P))).Sum(f => new FileInfo(Local(root, f.P)).Length));
+                long holdTotal = Math.Max(1L, need.Where(f => File.Exists(Local(root, f.Path))).Sum(f => new FileInfo(Local(root, f.Path)).Length));
                 long holdDone = 0;
                 Step(2, 0, holdTotal);
                 foreach (RFile f in need)
                 {
-                    string curPath = Local(root, f.P);
+                    string curPath = Local(root, f.Path);
                     if (!File.Exists(curPath)) continue;
                     // The callback adds file-local bytes to the running total. For example, a
                     // second file 40 bytes in after 100 bytes gives 140.
@@ -179,10 +179,10 @@ public static class Updater
                 Directory.CreateDirectory(pDir);
                 var missing = new Dictionary<string, RPiece>();
                 foreach (RFile f in need)
-                    foreach (RPiece p in f.C)
-                        if (!held.ContainsKey(p.H) && !missing.ContainsKey(p.H)) missing[p.H] = p;
+                    foreach (RPiece p in f.Pieces)
+                        if (!held.ContainsKey(p.Hash) && !missing.ContainsKey(p.Hash)) missing[p.Hash] = p;
                 // The total can be zero when every piece is held. Slot 3 then reports 0 of 0.
-                long downTotal = missing.Values.Sum(p => (long)p.Z), downDone = 0;
+                long downTotal = missing.Values.Sum(p => (long)p.Sent), downDone = 0;
                 string downError = null;
                 log(missing.Count + " pieces to download, " + (downTotal / 1048576.0).ToString("N1") + " MB");
                 Step(3, 0, downTotal);
@@ -197,10 +197,10 @@ public static class Updater
                         // current piece instead of draining the queue.
                         while (downError == null && queue.TryDequeue(out p))
                         {
-                            string done = Path.Combine(pDir, p.H);
+                            string done = Path.Combine(pDir, p.Hash);
                             try
                             {
-                                if (!File.Exists(done) || new FileInfo(done).Length != p.L)
+                                if (!File.Exists(done) || new FileInfo(done).Length != p.Length)
                                 {
                                     // Tries up to three times: a download cut off in the
                                     // middle, or a piece that does not check out.
@@ -209,13 +209,13 @@ public static class Updater
                                     {
                                         try
                                         {
-                                            byte[] got = Get(baseUrl + Chunker.PiecePath(p.H), 60000);
+                                            byte[] got = Get(baseUrl + Chunker.PiecePath(p.Hash), 60000);
                                             // A piece may come raw or packed. It is taken as raw
                                             // only when both its length and its hash match, and is
                                             // unpacked otherwise.
-                                            byte[] b2 = (got.Length == p.L && Chunker.HashBytes(got, 0, got.Length) == p.H)
-                                                ? got : Chunker.Unpack(got, p.L);
-                                            if (Chunker.HashBytes(b2, 0, b2.Length) != p.H) throw new Exception("a piece came damaged");
+                                            byte[] b2 = (got.Length == p.Length && Chunker.HashBytes(got, 0, got.Length) == p.Hash)
+                                                ? got : Chunker.Unpack(got, p.Length);
+                                            if (Chunker.HashBytes(b2, 0, b2.Length) != p.Hash) throw new Exception("a piece came damaged");
                                             data = b2;
                                         }
                                         catch (Exception e) { last = e; Thread.Sleep(800 * (att + 1)); }
@@ -230,7 +230,7 @@ public static class Updater
                                 }
                                 // Four threads add to downDone, so the sum has to be atomic. Step
                                 // and say are called from worker threads here.
-                                long now = Interlocked.Add(ref downDone, p.Z);
+                                long now = Interlocked.Add(ref downDone, p.Sent);
                                 Step(3, now, downTotal);
                                 say("Downloading the update " + version + "... " + (now / 1048576.0).ToString("N0") + " of " + (downTotal / 1048576.0).ToString("N0") + " MB");
                             }
@@ -246,29 +246,29 @@ public static class Updater
                 say("Update " + version + ": putting it together...");
                 // Slot 4: putting it together, counted in the sizes
                 // of the files made.
-                long makeTotal = Math.Max(1L, need.Sum(f => f.S));
+                long makeTotal = Math.Max(1L, need.Sum(f => f.Size));
                 long madeDone = 0;
                 Step(4, 0, makeTotal);
                 foreach (RFile f in need)
                 {
-                    string path = Local(root, f.P);
+                    string path = Local(root, f.Path);
                     string tmp  = path + ".mmu-new";
                     // Progress moves forward before the file is made, so the bar leads the work by
                     // one file.
-                    madeDone += f.S;
+                    madeDone += f.Size;
                     Step(4, madeDone, makeTotal);
                     Directory.CreateDirectory(Path.GetDirectoryName(path));
                     using (FileStream outs = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None, 1048576))
                     using (SHA256 sha = new SHA256CryptoServiceProvider())
                     {
-                        foreach (RPiece p in f.C)
+                        foreach (RPiece p in f.Pieces)
                         {
                             byte[] data;
                             Held h;
                             // Held pieces are read out of the current files in place. That is why
                             // every file is made before any file is moved, since moving first
                             // would overwrite the source of later pieces.
-                            if (held.TryGetValue(p.H, out h))
+                            if (held.TryGetValue(p.Hash, out h))
                             {
                                 data = new byte[h.Length];
                                 using (FileStream read = new FileStream(h.File, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
@@ -280,19 +280,19 @@ public static class Updater
                                     while (got < h.Length) { int n = read.Read(data, got, h.Length - got); if (n <= 0) break; got += n; }
                                 }
                             }
-                            else data = File.ReadAllBytes(Path.Combine(pDir, p.H));
+                            else data = File.ReadAllBytes(Path.Combine(pDir, p.Hash));
                             outs.Write(data, 0, data.Length);
                             sha.TransformBlock(data, 0, data.Length, null, 0);
                         }
                         sha.TransformFinalBlock(new byte[0], 0, 0);
                         // The whole file is checked before anything is moved. A mismatch throws,
                         // and the failure path removes the .mmu-new files.
-                        if (Chunker.Hex(sha.Hash) != f.H) throw new Exception("a made file does not check out: " + f.P);
+                        if (Chunker.Hex(sha.Hash) != f.Hash) throw new Exception("a made file does not check out: " + f.Path);
                     }
                 }
 
                 // Stop what is running when files outside the game's folder change.
-                if (need.Any(f => !f.P.StartsWith("game/", StringComparison.OrdinalIgnoreCase))) { stopAll(); }
+                if (need.Any(f => !f.Path.StartsWith("game/", StringComparison.OrdinalIgnoreCase))) { stopAll(); }
 
                 // Put the made files in place; version.json comes later. The
                 // running program is set aside as .old, as Windows lets a
@@ -305,9 +305,9 @@ public static class Updater
                 Step(5, 0, putTotal);
                 // version.json is left until the end. If anything fails before then, the old build
                 // stays recorded and the next run tries again.
-                foreach (RFile f in need.Where(f => !f.P.Equals("version.json", StringComparison.OrdinalIgnoreCase)))
+                foreach (RFile f in need.Where(f => !f.Path.Equals("version.json", StringComparison.OrdinalIgnoreCase)))
                 {
-                    string dest = Local(root, f.P);
+                    string dest = Local(root, f.Path);
                     string tmp2 = dest + ".mmu-new";
                     Step(5, ++putDone, putTotal);
                     // Only the running launcher is renamed aside. Setting ok tells the caller to
@@ -327,14 +327,14 @@ public static class Updater
                         var fi = new FileInfo(dest);
                         // The new file's size and time go into the cache with the release hash, so
                         // the next check skips rehashing it.
-                        seen[f.P] = new string[] { fi.Length.ToString(), fi.LastWriteTimeUtc.Ticks.ToString(), f.H };
+                        seen[f.Path] = new string[] { fi.Length.ToString(), fi.LastWriteTimeUtc.Ticks.ToString(), f.Hash };
                     }
                 }
             }
 
             // Every file this release owns, so the next one knows which of
             // our own old ones it can take away.
-            var now2 = new HashSet<string>(files.Select(f => f.P), StringComparer.OrdinalIgnoreCase);
+            var now2 = new HashSet<string>(files.Select(f => f.Path), StringComparer.OrdinalIgnoreCase);
 
             // Files the release no longer lists: the ones the last
             // install put down, and the game's .pak, .utoc, .ucas, .sig
@@ -372,9 +372,9 @@ public static class Updater
                 catch (Exception e) { log("could not take away " + p + ": " + e.Message); }
             }
             // This records every path of this release for the next run's removal of stale files.
-            File.WriteAllLines(instList, files.Select(f => f.P).ToArray());
+            File.WriteAllLines(instList, files.Select(f => f.Path).ToArray());
 
-            RFile vf = files.FirstOrDefault(f => f.P.Equals("version.json", StringComparison.OrdinalIgnoreCase));
+            RFile vf = files.FirstOrDefault(f => f.Path.Equals("version.json", StringComparison.OrdinalIgnoreCase));
             string verPath = Path.Combine(root, "version.json");
             if (vf != null)
             {
@@ -456,19 +456,19 @@ public static class Updater
     // other file in the manifest, and reads the releases in it.
     static List<Release> NotesOf(List<RFile> files, string baseUrl, string after, string upTo)
     {
-        RFile changes = files.FirstOrDefault(x => x.P.Equals("changelog.json", StringComparison.OrdinalIgnoreCase));
+        RFile changes = files.FirstOrDefault(x => x.Path.Equals("changelog.json", StringComparison.OrdinalIgnoreCase));
         // The notes are skipped when the file is missing or over 1 MiB (1048576 bytes).
-        if (changes == null || changes.S > 1048576) return new List<Release>();
+        if (changes == null || changes.Size > 1048576) return new List<Release>();
         using (MemoryStream all = new MemoryStream())
         {
-            foreach (RPiece p in changes.C)
+            foreach (RPiece p in changes.Pieces)
             {
                 // The short timeout keeps slow notes from holding up the update. Any error is
                 // caught by the caller.
-                byte[] got = Get(baseUrl + Chunker.PiecePath(p.H), 6000);
-                byte[] b = (got.Length == p.L && Chunker.HashBytes(got, 0, got.Length) == p.H)
-                    ? got : Chunker.Unpack(got, p.L);
-                if (Chunker.HashBytes(b, 0, b.Length) != p.H) throw new Exception("its notes came damaged");
+                byte[] got = Get(baseUrl + Chunker.PiecePath(p.Hash), 6000);
+                byte[] b = (got.Length == p.Length && Chunker.HashBytes(got, 0, got.Length) == p.Hash)
+                    ? got : Chunker.Unpack(got, p.Length);
+                if (Chunker.HashBytes(b, 0, b.Length) != p.Hash) throw new Exception("its notes came damaged");
                 all.Write(b, 0, b.Length);
             }
             return Notes(Encoding.UTF8.GetString(all.ToArray()), after, upTo);
@@ -542,7 +542,7 @@ public static class Updater
         req.Timeout = timeoutMs;
         req.ReadWriteTimeout = timeoutMs;
         req.UserAgent = "MMU-Frontier-Launcher";
-        // No decompression is applied, so the byte count matches the piece's sent size Z and the
+        // No decompression is applied, so the byte count matches the piece's sent size and the
         // bytes can be hashed or unpacked as sent.
         req.AutomaticDecompression = DecompressionMethods.None;
         using (var resp = (HttpWebResponse)req.GetResponse())
@@ -573,14 +573,14 @@ public static class Updater
         foreach (object o in (IEnumerable)Parse(json)["files"])
         {
             var e = (Dictionary<string, object>)o;
-            var f = new RFile { P = Convert.ToString(e["p"]), S = Convert.ToInt64(e["s"]), H = Convert.ToString(e["h"]) };
+            var f = new RFile { Path = Convert.ToString(e["p"]), Size = Convert.ToInt64(e["s"]), Hash = Convert.ToString(e["h"]) };
             foreach (object c in (IEnumerable)e["c"])
             {
                 var row = (IList)c;
-                f.C.Add(new RPiece { H = Convert.ToString(row[0]), L = Convert.ToInt32(row[1]), Z = Convert.ToInt32(row[2]) });
+                f.Pieces.Add(new RPiece { Hash = Convert.ToString(row[0]), Length = Convert.ToInt32(row[1]), Sent = Convert.ToInt32(row[2]) });
             }
             // Paths with ".." or rooted paths are refused, so no file lands outside root.
-            if (f.P.Contains("..") || Path.IsPathRooted(f.P)) throw new Exception("a bad path in the release: " + f.P);
+            if (f.Path.Contains("..") || Path.IsPathRooted(f.Path)) throw new Exception("a bad path in the release: " + f.Path);
             list.Add(f);
         }
         return list;
