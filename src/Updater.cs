@@ -2,8 +2,6 @@ using System;
 using System.IO;
 using System.Net;
 using System.Text;
-using System.Media;
-using System.Drawing.Text;
 using System.Windows.Forms;
 using System.Threading;
 using System.Collections;
@@ -95,7 +93,7 @@ public static class Updater
             return false;
         }
 
-        bool ok = false;
+        bool replaced = false;
         try
         {
             log("update to " + build + " (" + version + ") from " + baseUrl);
@@ -188,9 +186,9 @@ public static class Updater
                 Step(3, 0, downTotal);
                 var queue = new ConcurrentQueue<RPiece>(missing.Values);
                 var workers = new Thread[4];
-                for (int MM = 0; MM < workers.Length; MM++)
+                for (int i = 0; i < workers.Length; i++)
                 {
-                    workers[MM] = new Thread(delegate()
+                    workers[i] = new Thread(delegate()
                     {
                         RPiece p;
                         // One failed piece sets downError. Every worker then stops after its
@@ -213,10 +211,10 @@ public static class Updater
                                             // A piece may come raw or packed. It is taken as raw
                                             // only when both its length and its hash match, and is
                                             // unpacked otherwise.
-                                            byte[] b2 = (got.Length == p.Length && Chunker.HashBytes(got, 0, got.Length) == p.Hash)
+                                            byte[] b = (got.Length == p.Length && Chunker.HashBytes(got, 0, got.Length) == p.Hash)
                                                 ? got : Chunker.Unpack(got, p.Length);
-                                            if (Chunker.HashBytes(b2, 0, b2.Length) != p.Hash) throw new Exception("a piece came damaged");
-                                            data = b2;
+                                            if (Chunker.HashBytes(b, 0, b.Length) != p.Hash) throw new Exception("a piece came damaged");
+                                            data = b;
                                         }
                                         catch (Exception e) { last = e; Thread.Sleep(800 * (att + 1)); }
                                     }
@@ -237,7 +235,7 @@ public static class Updater
                             catch (Exception e) { downError = e.Message; }
                         }
                     }) { IsBackground = true };
-                    workers[MM].Start();
+                    workers[i].Start();
                 }
                 foreach (Thread w in workers) w.Join();
                 if (downError != null) throw new Exception("the download stopped: " + downError);
@@ -308,22 +306,22 @@ public static class Updater
                 foreach (RFile f in need.Where(f => !f.Path.Equals("version.json", StringComparison.OrdinalIgnoreCase)))
                 {
                     string dest = Local(root, f.Path);
-                    string tmp2 = dest + ".mmu-new";
+                    string tmp = dest + ".mmu-new";
                     Step(5, ++putDone, putTotal);
-                    // Only the running launcher is renamed aside. Setting ok tells the caller to
-                    // restart into the new executable.
+                    // Only the running launcher is renamed aside. Setting replaced tells the
+                    // caller to restart into the new executable.
                     if (string.Equals(Path.GetFullPath(dest), curLaunch, StringComparison.OrdinalIgnoreCase))
                     {
                         string aside = dest + ".old";
                         if (File.Exists(aside)) File.Delete(aside);
                         File.Move(dest, aside);
-                        File.Move(tmp2, dest);
-                        ok = true;
+                        File.Move(tmp, dest);
+                        replaced = true;
                     }
                     else
                     {
                         if (File.Exists(dest)) { File.SetAttributes(dest, FileAttributes.Normal); File.Delete(dest); }
-                        File.Move(tmp2, dest);
+                        File.Move(tmp, dest);
                         var fi = new FileInfo(dest);
                         // The new file's size and time go into the cache with the release hash, so
                         // the next check skips rehashing it.
@@ -334,7 +332,7 @@ public static class Updater
 
             // Every file this release owns, so the next one knows which of
             // our own old ones it can take away.
-            var now2 = new HashSet<string>(files.Select(f => f.Path), StringComparer.OrdinalIgnoreCase);
+            var ownedNow = new HashSet<string>(files.Select(f => f.Path), StringComparer.OrdinalIgnoreCase);
 
             // Files the release no longer lists: the ones the last
             // install put down, and the game's .pak, .utoc, .ucas, .sig
@@ -344,7 +342,7 @@ public static class Updater
             string instList = Path.Combine(upDir, "installed.txt");
             var ownedBefore = new List<string>();
             // Only paths the last install recorded and this release no longer lists are taken.
-            if (File.Exists(instList)) ownedBefore.AddRange(File.ReadAllLines(instList).Where(p => p.Length > 0 && !now2.Contains(p)));
+            if (File.Exists(instList)) ownedBefore.AddRange(File.ReadAllLines(instList).Where(p => p.Length > 0 && !ownedNow.Contains(p)));
             foreach (string sub in new string[] { "game\\MMUSteam\\Content\\Paks", "game\\MMUSteam\\Binaries\\Win64" })
             {
                 string dir = Path.Combine(root, sub);
@@ -356,7 +354,7 @@ public static class Updater
                     // slashes, so it can be compared to the release's paths. This assumes root has
                     // no trailing separator.
                     string rel = path.Substring(root.Length + 1).Replace('\\', '/');
-                    if ((ext == ".pak" || ext == ".utoc" || ext == ".ucas" || ext == ".sig" || ext == ".pdb") && !now2.Contains(rel)) ownedBefore.Add(rel);
+                    if ((ext == ".pak" || ext == ".utoc" || ext == ".ucas" || ext == ".sig" || ext == ".pdb") && !ownedNow.Contains(rel)) ownedBefore.Add(rel);
                 }
             }
             foreach (string p in ownedBefore.Distinct(StringComparer.OrdinalIgnoreCase))
@@ -407,7 +405,7 @@ public static class Updater
             foreach (string f in Directory.GetFiles(root, "*.mmu-new", SearchOption.AllDirectories))
                 try { File.Delete(f); } catch { }
         }
-        return ok;
+        return replaced;
     }
 
     // The address the updates are fetched from: the "base" in update.json
