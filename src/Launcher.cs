@@ -601,8 +601,8 @@ internal static class Launcher
         string where = null;
         try
         {
-            using (var base64 = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64))
-            using (var key = base64.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\MMUFrontier"))
+            using (var machine = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64))
+            using (var key = machine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\MMUFrontier"))
             {
                 if (key != null) where = Convert.ToString(key.GetValue("InstallLocation"));
             }
